@@ -97,10 +97,17 @@ static const char *skip_blanks(const char *s)
     return s;
 }
 
+/* the length of the n characters at s less trailing blanks */
+static size_t without_trailing_blanks(const char *s, size_t n)
+{
+    while (n > 0 && isspace((unsigned char)s[n - 1])) n--;
+    return n;
+}
+
 /* whether the n characters at s, less trailing blanks, are name, ignoring case */
 static int same_name(const char *s, size_t n, const char *name)
 {
-    while (n > 0 && isspace((unsigned char)s[n - 1])) n--;
+    n = without_trailing_blanks(s, n);
     return strlen(name) == n && strncasecmp(s, name, n) == 0;
 }
 
@@ -151,9 +158,7 @@ unsigned GetPrivateProfileStringW(const char16_t *section, const char16_t *key, 
     if (at >= 0)
     {
         const char *v = value_of(l.line[at], k);
-        size_t n = strlen(v);
-        while (n > 0 && isspace((unsigned char)v[n - 1])) n--;
-        value = strndup(v, n);
+        value = strndup(v, without_trailing_blanks(v, strlen(v)));
     }
     else
     {
