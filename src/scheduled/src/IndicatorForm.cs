@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using WpfControls = System.Windows.Controls;
 
 namespace CuteAlert
 {
@@ -150,29 +149,29 @@ namespace CuteAlert
 
         private void SetupContextMenu()
         {
-            this.ContextMenu = new WpfControls.ContextMenu();
+            this.ContextMenu = new ContextMenu();
             this.ContextMenu.FontSize = 11;
 
-            countdownMenuItem = new WpfControls.MenuItem();
+            countdownMenuItem = new MenuItem();
             countdownMenuItem.Header = "剩余：00分00秒";
             countdownMenuItem.IsEnabled = false;
             this.ContextMenu.Items.Add(countdownMenuItem);
 
-            this.ContextMenu.Items.Add(new WpfControls.Separator());
+            this.ContextMenu.Items.Add(new Separator());
 
-            pauseResumeMenuItem = new WpfControls.MenuItem();
+            pauseResumeMenuItem = new MenuItem();
             pauseResumeMenuItem.Header = "暂停⏸\uFE0F";
             pauseResumeMenuItem.Click += (s, e) => { if (OnPauseResume != null) OnPauseResume(this, EventArgs.Empty); };
             this.ContextMenu.Items.Add(pauseResumeMenuItem);
 
-            WpfControls.MenuItem resetItem = new WpfControls.MenuItem();
+            MenuItem resetItem = new MenuItem();
             resetItem.Header = "重新开始";
             resetItem.Click += (s, e) => { if (OnReset != null) OnReset(this, EventArgs.Empty); };
             this.ContextMenu.Items.Add(resetItem);
 
-            this.ContextMenu.Items.Add(new WpfControls.Separator());
+            this.ContextMenu.Items.Add(new Separator());
 
-            WpfControls.MenuItem exitItem = new WpfControls.MenuItem();
+            MenuItem exitItem = new MenuItem();
             exitItem.Header = "退出";
             exitItem.Click += (s, e) => { if (OnClose != null) OnClose(this, EventArgs.Empty); };
             this.ContextMenu.Items.Add(exitItem);
