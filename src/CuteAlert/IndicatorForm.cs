@@ -261,9 +261,8 @@ namespace CuteAlert
                 int revealSize = (int)(indicatorSize * progress);
                 if (revealSize > 0)
                 {
-                    BitmapSource grayImage = CreateGrayImage(greenImage);
                     Image grayImg = new Image();
-                    grayImg.Source = grayImage;
+                    grayImg.Source = CreateGrayImage(greenImage);
                     grayImg.Width = indicatorSize;
                     grayImg.Height = indicatorSize;
                     grayImg.Stretch = Stretch.Fill;
